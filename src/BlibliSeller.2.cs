@@ -1,17 +1,14 @@
 using System.Net.WebSockets;
-using PriorityQueues;
 using SixLabors.ImageSharp;
 using WebsocketClient = Websocket.Client.WebsocketClient;
+using Message = Websocket.Client.ResponseMessage;
 using SixLabors.ImageSharp.Processing;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Serilog.Core;
-using GZ.Watches;
 using ChatBlibliSellerCom.BlibliSellerData;
 using ChatManagerShared;
 using ChatBlibliSellerCom.Logic;
-using VersionIn;
-using GZ.IdGenerator;
 
 namespace ChatBlibliSellerCom
 {

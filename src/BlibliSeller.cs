@@ -12,10 +12,230 @@ using ChatManagerShared;
 using System.Data;
 using System.ComponentModel.Design;
 using RabbitMQ.Client;
+using Serilog;
 namespace ChatBlibliSellerCom
 {
     public partial class BlibliSeller
     {
+        public static Serilog.Core.Logger Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
+        private static readonly HttpClient http = new();
+        // Customer names of the rooms loaded from the marketplace, by "{contact}_{store}".
+        private static readonly Dictionary<string, string> NamaKontak = new();
+        private Account my;
+        private string id_store;
+        private string KontakIdPesanPertama = null;
+        private string AkunIdPesanPertama = null;
+        private List<ListRabbit> ListPsnRbt = new();
+        private System.Timers.Timer TimerAntrian;
+        private Logic.Outbox Outbox;
+        private WebsocketClient realtime;
+        private bool ruanganDidengar = false;
+        private int nomorPermintaan = 0;
+
+        public BlibliSeller(Account akun)
+        {
+            my = akun;
+            id_store = akun.StoreId;
+            TimerAntrian = new System.Timers.Timer(ChatM.Cfg.IntervalAntrian);
+            TimerAntrian.Elapsed += OnTimerAntrian;
+            Outbox = new Logic.Outbox(this);
+        }
+
+        /// <summary>
+        /// Connects to the realtime chat, authenticates and listens again after each reconnect, hands
+        /// each frame to PesanMasuk one at a time, then starts the queue timer and the Outbox.
+        /// </summary>
+        public async Task Start()
+        {
+            realtime = new WebsocketClient(new Uri(RealtimeUrl)) { ReconnectTimeout = null };
+            realtime.ReconnectionHappened.Subscribe(info =>
+            {
+                KirimRealtime("auth", new { cred = my.Token });
+                KirimRealtime("q", new { p = $"sellerChat/storeChatSessions/{id_store}/sessions", h = "" });
+                if (ruanganDidengar)
+                {
+                    KirimRealtime("q", new { p = "sellerChat/chatRooms", h = "" });
+                }
+            });
+            realtime.MessageReceived.Select(message => Observable.FromAsync(() => PesanMasuk(message, my))).Concat().Subscribe();
+            await realtime.Start();
+            TimerAntrian.Start();
+            Outbox.Start();
+        }
+
+        private void KirimRealtime(string aksi, object isi)
+        {
+            realtime.Send(JsonConvert.SerializeObject(new { t = "d", d = new { r = Interlocked.Increment(ref nomorPermintaan), a = aksi, b = isi } }));
+        }
+
+        /// <summary>
+        /// Calls the marketplace's API with the account's token. Null when it answers with an error.
+        /// </summary>
+        private async Task<string> PanggilApi(HttpMethod metode, string alamat, object isi = null)
+        {
+            var permintaan = new HttpRequestMessage(metode, ApiUrl + alamat);
+            permintaan.Headers.Add("Authorization", "Bearer " + my.Token);
+            if (isi != null)
+            {
+                permintaan.Content = new StringContent(JsonConvert.SerializeObject(isi), System.Text.Encoding.UTF8, "application/json");
+            }
+            var jawaban = await http.SendAsync(permintaan);
+            if (!jawaban.IsSuccessStatusCode)
+            {
+                Logger.Warning($"{metode} {alamat} : {(int)jawaban.StatusCode}");
+                return null;
+            }
+            return await jawaban.Content.ReadAsStringAsync();
+        }
+
+        /// <summary>
+        /// Loads a room and keeps its customer's name; the first call also listens to the chat rooms.
+        /// </summary>
+        public async Task BlibliSellerChatRooms(string room)
+        {
+            try
+            {
+                var json = await PanggilApi(HttpMethod.Get, "rooms/" + room);
+                if (json == null)
+                {
+                    return;
+                }
+                dynamic ruangan = JsonConvert.DeserializeObject(json);
+                lock (NamaKontak)
+                {
+                    NamaKontak[room + "_" + id_store] = (string)ruangan.data.customerName;
+                }
+                if (!ruanganDidengar)
+                {
+                    ruanganDidengar = true;
+                    KirimRealtime("q", new { p = "sellerChat/chatRooms", h = "" });
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"BlibliSellerChatRooms {room} : {ex.Message}", "Error");
+            }
+        }
+
+        public async Task<BlibliSellerData.BlibliSellerProductInfo> GetProductInfo(string parentId, string skuId)
+        {
+            try
+            {
+                var json = await PanggilApi(HttpMethod.Get, $"products/{parentId}/{skuId}");
+                return json == null ? null : JsonConvert.DeserializeObject<BlibliSellerData.BlibliSellerProductInfo>(json);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"GetProductInfo {parentId} {skuId} : {ex.Message}", "Error");
+                return null;
+            }
+        }
+
+        public async Task<BlibliSellerData.BlibliSellerInvoiceInfo> GetInvoiceInfo(string orderId)
+        {
+            try
+            {
+                var json = await PanggilApi(HttpMethod.Get, "orders/" + orderId);
+                return json == null ? null : JsonConvert.DeserializeObject<BlibliSellerData.BlibliSellerInvoiceInfo>(json);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"GetInvoiceInfo {orderId} : {ex.Message}", "Error");
+                return null;
+            }
+        }
+
+        public async Task<bool> SendMessageText(string text, string toId, int idPesan = 0, int idCampaign = 0, int prosesOleh = 0, string IdAlias = "")
+        {
+            try
+            {
+                Logger.Information($"From : {getSellerAccountName()} | To : {toId} | Send Text : {text}");
+                return await PanggilApi(HttpMethod.Post, $"rooms/{toId}/text", new { text }) != null;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"SendMessageText {toId} : {ex.Message}", "Error");
+                return false;
+            }
+        }
+
+        public async Task<bool> SendMessageImage(string url, string toId, string toName, int idPesan, int idCampaign, int prosesOleh, string note, string alias)
+        {
+            try
+            {
+                Logger.Information($"From : {getSellerAccountName()} | To : {toId} {toName} | Send Image : {url}");
+                return await PanggilApi(HttpMethod.Post, $"rooms/{toId}/image", new { url }) != null;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"SendMessageImage {toId} : {ex.Message}", "Error");
+                return false;
+            }
+        }
+
+        public static bool IsImage(string extension)
+        {
+            return new[] { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".webp" }.Contains(extension.ToLower());
+        }
+
+        public static string GenerateRandom()
+        {
+            return Guid.NewGuid().ToString("N");
+        }
+
+        public string getSellerAccountName()
+        {
+            return my.Name;
+        }
+
+        /// <summary>
+        /// Publishes a customer's message for the chat manager.
+        /// </summary>
+        public static Task RabbitContact(BlibliSellerData.BlibliSellerChatRoomsSessionbRecieve pesan, Account account, string isi = "", string key = "")
+        {
+            ChatM.Publish(IsiRabbit("Contact", pesan, account, isi, key));
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Publishes a seller-side message for the chat manager, with the agent data of the message
+        /// that it echoes.
+        /// </summary>
+        public static Task RabbitAccount(BlibliSellerData.BlibliSellerChatRoomsSessionbRecieve pesan, Account account, string isi = "", string idAgent = "0", int idPesan = 0, bool dariCRM = false, string key = "")
+        {
+            var data = IsiRabbit("Account", pesan, account, isi, key);
+            data["IdAgent"] = idAgent;
+            data["IdPesan"] = idPesan;
+            data["DariCRM"] = dariCRM;
+            ChatM.Publish(data);
+            return Task.CompletedTask;
+        }
+
+        private static Dictionary<string, object> IsiRabbit(string jenis, BlibliSellerData.BlibliSellerChatRoomsSessionbRecieve pesan, Account account, string isi, string key)
+        {
+            var ruang = pesan.p.Split("/")[2];
+            string nama;
+            lock (NamaKontak)
+            {
+                NamaKontak.TryGetValue(ruang, out nama);
+            }
+            return new Dictionary<string, object>()
+            {
+                { "Type", jenis },
+                { "Account", account.ID },
+                { "Instance", account.InstanceId },
+                { "ContactId", ruang.Split("_")[0] },
+                { "ContactName", nama },
+                { "ChatId", pesan.d.chatId },
+                { "MessageType", pesan.d.type },
+                { "Text", pesan.d.text?.body },
+                { "Image", pesan.d.image?.imagePath ?? pesan.d.base64 },
+                { "Sticker", pesan.d.stickerPath },
+                { "Isi", isi },
+                { "Key", key },
+            };
+        }
+
         /// <summary>
         /// Timer handler for one account: drains this instance's queued messages. Declared async
         /// void, so anything thrown after an await is caught only by the try block here, never by

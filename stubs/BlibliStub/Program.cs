@@ -37,7 +37,6 @@ namespace BlibliStub
                 return toko == null ? Results.Unauthorized() : Jawab(pelanggan == null ? null : new JsonObject
                 {
                     ["id"] = room,
-                    ["storeId"] = (string)toko["id"],
                     ["customerName"] = (string)pelanggan["name"],
                 });
             });

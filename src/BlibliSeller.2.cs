@@ -235,7 +235,7 @@ namespace ChatBlibliSellerCom
                                 {
                                     var storing = splitImagepath[8];
                                     var sp = storing.Split("_");
-                                    if (sp.Length != 0)
+                                    if (sp.Length > 1)
                                     {
                                         var kode = sp[1];
                                         if (kode != id_store)
@@ -732,14 +732,15 @@ namespace ChatBlibliSellerCom
                                                         // happen before that change.
                                                         await BlibliSeller.RabbitAccount(pesan, account, JsonConvert.SerializeObject(produk), rabbit.IdAgent, rabbit.IdPesan, rabbit.dariCRM, idparent + "_" + skuid);
                                                         var text = pesan?.d?.text?.body;
-                                                        if (!String.IsNullOrEmpty(text))
+                                                        if (!String.IsNullOrEmpty(text) && pesan.d.products != null)
                                                         {
-                                                            // pesan is changed in place here. A later slot in
-                                                            // this loop will therefore read products as null and
-                                                            // end at the empty-slot check.
+                                                            // pesan is changed in place here. products stays
+                                                            // null, so later slots skip this text, and the type
+                                                            // is set back for their product sends.
                                                             pesan.d.products = null;
                                                             pesan.d.type = "TEXT";
                                                             await BlibliSeller.RabbitAccount(pesan, account, "", rabbit.IdAgent, rabbit.IdPesan, rabbit.dariCRM);
+                                                            pesan.d.type = type;
                                                         }
                                                         // The entry is removed after the first slot's sends.
                                                         // Later slots find no entry and take the branch
@@ -754,13 +755,14 @@ namespace ChatBlibliSellerCom
                                                         await BlibliSeller.RabbitAccount(pesan, account, JsonConvert.SerializeObject(produk), "0", 0, false, idparent + "_" + skuid);
 
                                                         var text = pesan?.d?.text?.body;
-                                                        if (!String.IsNullOrEmpty(text))
+                                                        if (!String.IsNullOrEmpty(text) && pesan.d.products != null)
                                                         {
                                                             pesan.d.products = null;
                                                             pesan.d.type = "TEXT";
                                                             // The follow-up text is sent with default arguments,
                                                             // so it carries no agent data and no item key.
                                                             await BlibliSeller.RabbitAccount(pesan, account);
+                                                            pesan.d.type = type;
                                                         }
                                                     }
                                                 }
@@ -773,7 +775,16 @@ namespace ChatBlibliSellerCom
                                             var stickerPath = pesan.d.stickerPath;
                                             BlibliSeller.Logger.Information($"From : {getSellerAccountName()} | To : {rcvr_id} | StickerPath : {stickerPath}");
 
-                                            await BlibliSeller.RabbitAccount(pesan, account);
+                                            var rabbit = ListPsnRbt.FirstOrDefault(x => x.KontakId == rcvr_id);
+                                            if (rabbit != null)
+                                            {
+                                                await BlibliSeller.RabbitAccount(pesan, account, "", rabbit.IdAgent, rabbit.IdPesan, rabbit.dariCRM);
+                                                ListPsnRbt.Remove(rabbit);
+                                            }
+                                            else
+                                            {
+                                                await BlibliSeller.RabbitAccount(pesan, account);
+                                            }
                                         }
                                         else if (type == "ORDER")
                                         {
@@ -942,11 +953,12 @@ namespace ChatBlibliSellerCom
                                                     {
                                                         await BlibliSeller.RabbitAccount(pesan, account, JsonConvert.SerializeObject(produk), rabbit.IdAgent, rabbit.IdPesan, rabbit.dariCRM, idparent + "_" + skuid);
                                                         var text = pesan?.d?.text?.body;
-                                                        if (!String.IsNullOrEmpty(text))
+                                                        if (!String.IsNullOrEmpty(text) && pesan.d.products != null)
                                                         {
                                                             pesan.d.products = null;
                                                             pesan.d.type = "TEXT";
                                                             await BlibliSeller.RabbitAccount(pesan, account, "", rabbit.IdAgent, rabbit.IdPesan, rabbit.dariCRM);
+                                                            pesan.d.type = type;
                                                         }
                                                         ListPsnRbt.Remove(rabbit);
                                                     }
@@ -955,11 +967,12 @@ namespace ChatBlibliSellerCom
                                                         await BlibliSeller.RabbitAccount(pesan, account, JsonConvert.SerializeObject(produk), "0", 0, false, idparent + "_" + skuid);
 
                                                         var text = pesan?.d?.text?.body;
-                                                        if (!String.IsNullOrEmpty(text))
+                                                        if (!String.IsNullOrEmpty(text) && pesan.d.products != null)
                                                         {
                                                             pesan.d.products = null;
                                                             pesan.d.type = "TEXT";
                                                             await BlibliSeller.RabbitAccount(pesan, account);
+                                                            pesan.d.type = type;
                                                         }
                                                     }
                                                 }

@@ -427,13 +427,13 @@ namespace ChatBlibliSellerCom
                                             // instruction to type its value. For example, label
                                             // "Yes" with value "1" gives "- Yes" and then the line
                                             // ketik "1". The payload text is used as the heading,
-                                            // so a null text throws.
+                                            // and a null text leaves the heading empty.
                                             resChoice = "- " + item.label.ToString() + "\n" + $"    ketik \"{item.value.ToString()}\"";
                                             resText += (resText == "" ? resChoice : "\n" + resChoice);
                                         }
                                         if (resText != "")
                                         {
-                                            var backBot = await this.SendMessageText(acc.BotName + ": " + botRes.payload.text.ToString() + "\n" + resText, td.ToId, IdAlias: td.Data.Name);
+                                            var backBot = await this.SendMessageText(acc.BotName + ": " + botRes.payload.text?.ToString() + "\n" + resText, td.ToId, IdAlias: td.Data.Name);
                                         }
                                     }
                                     break;

@@ -41,7 +41,7 @@ namespace ChatBlibliSellerCom.Tests
         {
             await env.Pelanggan("cust001", new { type = "PRODUCT", text = new { body = "" }, products = new Dictionary<string, string>() { ["0"] = "TOS-60001-00002||TOS-60001-00002-00001", ["1"] = "TOS-60001-00003||TOS-60001-00003-00001" } });
 
-            var pesan = await env.Tunggu(x => ((string)x["Key"])?.StartsWith("TOS-60001-0000") == true && (string)x["MessageType"] == "PRODUCT", 2);
+            var pesan = await env.Tunggu(x => ((string)x["Key"])?.StartsWith("TOS-60001-0000") == true && (string)x["MessageType"] == "PRODUCT" && (string)x["Type"] == "Contact", 2);
             Assert.Equal(new[] { "TOS-60001-00002_TOS-60001-00002-00001", "TOS-60001-00003_TOS-60001-00003-00001" }, pesan.Select(x => (string)x["Key"]));
             var kaos = JObject.Parse((string)pesan[0]["Isi"]);
             Assert.Equal("Kaos Katun Hitam", (string)kaos["Name"]);
@@ -80,6 +80,25 @@ namespace ChatBlibliSellerCom.Tests
             Assert.Equal("0", (string)pesan["IdAgent"]);
             Assert.Equal(0, (int)pesan["IdPesan"]);
             Assert.False((bool)pesan["DariCRM"]);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task ProdukPenjualDenganTeksTeksnyaSekali(bool balasan)
+        {
+            var teks = "Dua pilihan kak, balasan " + balasan;
+            var chat = JObject.FromObject(new { chatId = "p" + balasan, senderType = "SELLER", type = "PRODUCT", text = new { body = teks }, products = new Dictionary<string, string>() { ["0"] = "TOS-60001-00002||TOS-60001-00002-00001", ["1"] = "TOS-60001-00003||TOS-60001-00003-00001" } });
+            if (balasan)
+            {
+                chat["reply"] = new JObject { ["chatId"] = "c1" };
+            }
+            var frame = new { t = "d", d = new { a = "d", b = new { p = $"sellerChat/chatRooms/cust002_{env.Toko}/chats", d = chat } } };
+            var pesanMasuk = typeof(BlibliSeller).GetMethod("PesanMasuk", BindingFlags.NonPublic | BindingFlags.Instance);
+            await (Task)pesanMasuk.Invoke(new BlibliSeller(ChatM.Accounts[0]), new object[] { ResponseMessage.TextMessage(JsonConvert.SerializeObject(frame)), ChatM.Accounts[0] });
+
+            await env.Tunggu(x => (string)x["Key"] == "TOS-60001-00003_TOS-60001-00003-00001" && (string)x["Text"] == teks);
+            Assert.Equal(new[] { "PRODUCT", "TEXT", "PRODUCT" }, env.Sudah(x => (string)x["Text"] == teks).Select(x => (string)x["MessageType"]));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System.Net.WebSockets;
 using SixLabors.ImageSharp;
 using WebsocketClient = Websocket.Client.WebsocketClient;
-using Message = Websocket.Client.ResponseMessage;
 using SixLabors.ImageSharp.Processing;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -22,7 +21,7 @@ namespace ChatBlibliSellerCom
         /// seller messages with RabbitAccount. Every failure ends up in the outer catch or in a
         /// local catch that returns, so one bad frame never stops the caller.
         /// </summary>
-        private async Task PesanMasuk(Message message, ChatManagerShared.Account account)
+        private async Task PesanMasuk(Websocket.Client.ResponseMessage message, ChatManagerShared.Account account)
         {
             // Records how far processing got, so the error log in the outer catch shows which
             // branch threw. Several branches share a value, such as 12 for every sticker branch,

@@ -303,13 +303,13 @@ namespace ChatBlibliSellerCom
                         // When Note is null the agent id is recorded as "0". dariCRM is always
                         // false in this branch, because Source is "Campaign" here.
                         this.ListPsnRbt.Add(new ListRabbit()
-                        { IdTo = td.ToId, IdFrom = (td.Detail.ProcessBy).ToString(), IdAgent = (td.Detail.Note == null) ? "0" : td.Detail.Note!, IdPesan = data.Id, Pesan = campaignResult.Body, dariCRM = td.Source == "OutboxCRM" });
+                        { KontakId = td.ToId, IdFrom = td.Detail.ProcessBy.ToString(), IdAgent = (td.Detail.Note == null) ? "0" : td.Detail.Note!, IdPesan = data.Id, Pesan = campaignResult.Body, dariCRM = td.Source == "OutboxCRM" });
                         if (lParams.Count() > 0)
                         {
                             foreach (var par in lParams)
                             {
                                 this.ListPsnRbt.Add(new ListRabbit()
-                                { IdTo = td.ToId, IdFrom = (td.Detail.ProcessBy).ToString(), IdAgent = (td.Detail.Note == null) ? "0" : td.Detail.Note!, IdPesan = data.Id, Pesan = par, dariCRM = td.Source == "OutboxCRM" });
+                                { KontakId = td.ToId, IdFrom = td.Detail.ProcessBy.ToString(), IdAgent = (td.Detail.Note == null) ? "0" : td.Detail.Note!, IdPesan = data.Id, Pesan = par, dariCRM = td.Source == "OutboxCRM" });
 
                             }
                         }
@@ -448,7 +448,7 @@ namespace ChatBlibliSellerCom
                         // attachment marker stands in for it, and that marker is then removed from
                         // the list.
                         this.ListPsnRbt.Add(new ListRabbit()
-                        { IdTo = td.ToId, IdFrom = (td.Detail.ProcessBy).ToString(), IdAgent = (td.Detail.Note == null) ? "0" : td.Detail.Note!, IdPesan = data.Id, Pesan = campaignResult.Body == "" ? lParams.FirstOrDefault() : campaignResult.Body, dariCRM = td.Source == "OutboxCRM" });
+                        { KontakId = td.ToId, IdFrom = td.Detail.ProcessBy.ToString(), IdAgent = (td.Detail.Note == null) ? "0" : td.Detail.Note!, IdPesan = data.Id, Pesan = campaignResult.Body == "" ? lParams.FirstOrDefault() : campaignResult.Body, dariCRM = td.Source == "OutboxCRM" });
                         if (lParams.Count > 0)
                         {
                             lParams.Remove(lParams.FirstOrDefault()!);

@@ -138,8 +138,7 @@ namespace ChatManagerShared
     /// </summary>
     public class ListRabbit
     {
-        public string IdTo { get; set; }
-        public string KontakId => IdTo;
+        public string KontakId { get; set; }
         public string IdFrom { get; set; }
         public string IdAgent { get; set; }
         public int IdPesan { get; set; }

@@ -46,7 +46,7 @@ namespace ChatBlibliSellerCom
                 {
                     objpesan = JsonConvert.DeserializeObject<object>(msg);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     objpesan = null;
                 }
@@ -112,7 +112,7 @@ namespace ChatBlibliSellerCom
                                 }
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                         }
                     }
@@ -268,8 +268,7 @@ namespace ChatBlibliSellerCom
                             // downstream consumers see a chat path rather than the session path.
                             pesan.p = url;
                             pesan.d.type = type;
-                            var pi = type;
-                            if (pi == "TEXT")
+                            if (type == "TEXT")
                             {
                                 // Text is copied by going through JSON, because d.chat.text and
                                 // d.text are different model types.
@@ -305,7 +304,6 @@ namespace ChatBlibliSellerCom
                                         if (type == "TEXT")
                                         {
                                             step = 7;
-                                            var sendr = pesan.d.sender;
                                             var text = pesan.d.text.body;
                                             BlibliSeller.Logger.Information($"From : {rcvr_id} | To : {getSellerAccountName()} | Reply From Text With Text : {text}");
 
@@ -314,7 +312,6 @@ namespace ChatBlibliSellerCom
                                         else if (type == "IMAGE")
                                         {
                                             step = 8;
-                                            var sendr = pesan.d.sender;
                                             var image = pesan.d.base64;
                                             BlibliSeller.Logger.Information($"From : {rcvr_id} | To : {getSellerAccountName()} | Reply From Text With Image : {image}");
 
@@ -353,8 +350,7 @@ namespace ChatBlibliSellerCom
                                                     var splits = v.Split("||");
                                                     var idparent = splits[0];
                                                     var skuid = splits[1];
-                                                    var productinfoss = await GetProductInfo(idparent, skuid);
-                                                    var productinfos = productinfoss;
+                                                    var productinfos = await GetProductInfo(idparent, skuid);
                                                     // When the product lookup returns null, produk keeps
                                                     // the value from the previous slot, or an empty
                                                     // Produk for the first slot, and is still sent.
@@ -372,7 +368,6 @@ namespace ChatBlibliSellerCom
                                                         produk.Stock = productinfos?.Data?.Stock.ToString();
                                                         produk.Notes = productinfos?.Data?.UniqueSellingPoint;
                                                     }
-                                                    var sendr = pesan.d.sender;
 
                                                     BlibliSeller.Logger.Information($"From : {rcvr_id} | To : {getSellerAccountName()} | Product : {productinfos?.Data?.Name}");
 
@@ -383,7 +378,6 @@ namespace ChatBlibliSellerCom
                                         else if (type == "STICKER")
                                         {
                                             step = 12;
-                                            var sendr = pesan.d.sender;
                                             var stickerPath = pesan.d.stickerPath;
                                             BlibliSeller.Logger.Information($"From : {rcvr_id} | To : {getSellerAccountName()} | StickerPath : {stickerPath}");
 
@@ -391,14 +385,12 @@ namespace ChatBlibliSellerCom
                                         }
                                         else if (type == "ORDER")
                                         {
-                                            var sendr = pesan.d.sender;
                                             // Only the first order slot is read, so each message
                                             // forwards at most one order.
                                             var dic = new Dictionary<string, string>();
                                             dic["0"] = pesan?.d?.orders?.Nol?.orderId;
 
                                             var values = dic.Values.ToArray();
-                                            var dicorder = new Dictionary<string, object>();
                                             if (values.Length > 0)
                                             {
                                                 foreach (var v in values)
@@ -408,9 +400,7 @@ namespace ChatBlibliSellerCom
                                                     if (string.IsNullOrEmpty(v))
                                                         return;
 
-                                                    var invoiceinfo = await GetInvoiceInfo(v);
-
-                                                    var invoice = invoiceinfo;
+                                                    var invoice = await GetInvoiceInfo(v);
                                                     var jumlahitems = new List<Dictionary<string, object>>();
                                                     if (invoice != null)
                                                     {
@@ -485,7 +475,6 @@ namespace ChatBlibliSellerCom
                                         if (type == "TEXT")
                                         {
                                             step = 10;
-                                            var sendr = pesan.d.sender;
                                             var text = pesan.d.text.body;
                                             BlibliSeller.Logger.Information($"From : {rcvr_id} | To : {getSellerAccountName()} | Text : {text}");
 
@@ -511,8 +500,7 @@ namespace ChatBlibliSellerCom
                                                     var splits = v.Split("||");
                                                     var idparent = splits[0];
                                                     var skuid = splits[1];
-                                                    var productinfoss = await GetProductInfo(idparent, skuid);
-                                                    var productinfos = productinfoss;
+                                                    var productinfos = await GetProductInfo(idparent, skuid);
                                                     if (productinfos != null)
                                                     {
                                                         produk = new Produk();
@@ -525,7 +513,6 @@ namespace ChatBlibliSellerCom
                                                         produk.Stock = productinfos?.Data?.Stock.ToString();
                                                         produk.Notes = productinfos?.Data?.UniqueSellingPoint;
                                                     }
-                                                    var sendr = pesan.d.sender;
 
                                                     BlibliSeller.Logger.Information($"From : {rcvr_id} | To : {getSellerAccountName()} | Product : {productinfos?.Data?.Name}");
 
@@ -536,7 +523,6 @@ namespace ChatBlibliSellerCom
                                         else if (type == "STICKER")
                                         {
                                             step = 12;
-                                            var sendr = pesan.d.sender;
                                             var stickerPath = pesan.d.stickerPath;
                                             BlibliSeller.Logger.Information($"From : {rcvr_id} | To : {getSellerAccountName()} | StickerPath : {stickerPath}");
 
@@ -544,12 +530,10 @@ namespace ChatBlibliSellerCom
                                         }
                                         else if (type == "ORDER")
                                         {
-                                            var sendr = pesan.d.sender;
                                             var dic = new Dictionary<string, string>();
                                             dic["0"] = pesan?.d?.orders?.Nol?.orderId;
 
                                             var values = dic.Values.ToArray();
-                                            var dicorder = new Dictionary<string, object>();
                                             if (values.Length > 0)
                                             {
                                                 foreach (var v in values)
@@ -557,9 +541,7 @@ namespace ChatBlibliSellerCom
                                                     if (string.IsNullOrEmpty(v))
                                                         return;
 
-                                                    var invoiceinfo = await GetInvoiceInfo(v);
-
-                                                    var invoice = invoiceinfo;
+                                                    var invoice = await GetInvoiceInfo(v);
                                                     var jumlahitems = new List<Dictionary<string, object>>();
                                                     if (invoice != null)
                                                     {
@@ -645,7 +627,6 @@ namespace ChatBlibliSellerCom
                                         if (type == "TEXT")
                                         {
                                             step = 15;
-                                            var sendr = pesan.d.sender;
                                             var text = pesan.d.text.body;
                                             BlibliSeller.Logger.Information($"From : {getSellerAccountName()} | To : {rcvr_id} | Reply From Text With Text : {text}");
 
@@ -663,7 +644,6 @@ namespace ChatBlibliSellerCom
                                         else if (type == "IMAGE")
                                         {
                                             step = 16;
-                                            var sendr = pesan.d.sender;
                                             var image = pesan.d.base64;
                                             BlibliSeller.Logger.Information($"From : {getSellerAccountName()} | To : {rcvr_id} | Reply From Text With Image : {image}");
 
@@ -701,10 +681,8 @@ namespace ChatBlibliSellerCom
                                                     var splits = v.Split("||");
                                                     var idparent = splits[0];
                                                     var skuid = splits[1];
-                                                    var sendr = pesan.d.sender;
 
-                                                    var productinfoss = await GetProductInfo(idparent, skuid);
-                                                    var productinfos = productinfoss;
+                                                    var productinfos = await GetProductInfo(idparent, skuid);
 
                                                     if (productinfos != null)
                                                     {
@@ -770,7 +748,6 @@ namespace ChatBlibliSellerCom
                                         else if (type == "STICKER")
                                         {
                                             step = 12;
-                                            var sendr = pesan.d.sender;
                                             var stickerPath = pesan.d.stickerPath;
                                             BlibliSeller.Logger.Information($"From : {getSellerAccountName()} | To : {rcvr_id} | StickerPath : {stickerPath}");
 
@@ -787,23 +764,19 @@ namespace ChatBlibliSellerCom
                                         }
                                         else if (type == "ORDER")
                                         {
-                                            var sendr = pesan.d.sender;
                                             var dic = new Dictionary<string, string>();
                                             // Only the first order slot is read, and orders are
                                             // cleared after the first send. A seller order is
                                             // therefore forwarded once.
                                             dic["0"] = pesan?.d?.orders?.Nol?.orderId;
                                             var values = dic.Values.ToArray();
-                                            var dicorder = new Dictionary<string, object>();
                                             if (values.Length > 0)
                                             {
                                                 foreach (var v in values)
                                                 {
                                                     if (string.IsNullOrEmpty(v))
                                                         return;
-                                                    var invoiceinfo = await GetInvoiceInfo(v);
-
-                                                    var invoice = invoiceinfo;
+                                                    var invoice = await GetInvoiceInfo(v);
                                                     var jumlahitems = new List<Dictionary<string, object>>();
                                                     if (invoice != null)
                                                     {
@@ -892,7 +865,6 @@ namespace ChatBlibliSellerCom
                                         if (type == "TEXT")
                                         {
                                             step = 18;
-                                            var sendr = pesan.d.sender;
                                             var text = pesan.d.text.body;
                                             BlibliSeller.Logger.Information($"From : {getSellerAccountName()} | To : {rcvr_id} | Text : {text}");
 
@@ -927,10 +899,8 @@ namespace ChatBlibliSellerCom
                                                     var splits = v.Split("||");
                                                     var idparent = splits[0];
                                                     var skuid = splits[1];
-                                                    var sendr = pesan.d.sender;
 
-                                                    var productinfoss = await GetProductInfo(idparent, skuid);
-                                                    var productinfos = productinfoss;
+                                                    var productinfos = await GetProductInfo(idparent, skuid);
 
                                                     if (productinfos != null)
                                                     {
@@ -980,7 +950,6 @@ namespace ChatBlibliSellerCom
                                         else if (type == "STICKER")
                                         {
                                             step = 20;
-                                            var sendr = pesan.d.sender;
                                             var stickerPath = pesan.d.stickerPath;
                                             BlibliSeller.Logger.Information($"From : {getSellerAccountName()} | To : {rcvr_id} | StickerPath : {stickerPath}");
 
@@ -997,20 +966,16 @@ namespace ChatBlibliSellerCom
                                         }
                                         else if (type == "ORDER")
                                         {
-                                            var sendr = pesan.d.sender;
                                             var dic = new Dictionary<string, string>();
                                             dic["0"] = pesan?.d?.orders?.Nol?.orderId;
                                             var values = dic.Values.ToArray();
-                                            var dicorder = new Dictionary<string, object>();
                                             if (values.Length > 0)
                                             {
                                                 foreach (var v in values)
                                                 {
                                                     if (string.IsNullOrEmpty(v))
                                                         return;
-                                                    var invoiceinfo = await GetInvoiceInfo(v);
-
-                                                    var invoice = invoiceinfo;
+                                                    var invoice = await GetInvoiceInfo(v);
                                                     var jumlahitems = new List<Dictionary<string, object>>();
                                                     if (invoice != null)
                                                     {

@@ -253,7 +253,6 @@ namespace ChatBlibliSellerCom
                 // The timer is stopped while the batch runs so ticks cannot overlap across the
                 // awaits. The finally block always restarts it, even after an error.
                 this.TimerAntrian.Stop();
-                List<RabbitMsg> ltd = new List<RabbitMsg>();
                 step = 2;
                 // ToList takes a snapshot so the shared queue can be changed by Remove inside the
                 // loop without breaking the enumeration. Only items whose Instance matches this
@@ -289,7 +288,7 @@ namespace ChatBlibliSellerCom
                         foreach (var item in att)
                         {
                             lf.Add(new ObsalinFile() { Filename = ChatM.Cfg.BaseUrl + "file/" + item.Filename, Caption = "" });
-                            lParams.Add(item.OriginalName != null && item.OriginalName != "" ? "[-|<=BlibliSeller=>|-]" : "[-|<=BlibliSeller=>|-]");
+                            lParams.Add("[-|<=BlibliSeller=>|-]");
                         }
                     }
                     step = 7;
@@ -299,7 +298,7 @@ namespace ChatBlibliSellerCom
                     if (td.Source == "Campaign")
                     {
 
-                        this.Outbox.AddMessage(lidnama, listBodyFix, lf, false, (data.Id), (campaignResult.Id), (campaignResult).ProcessBy);
+                        this.Outbox.AddMessage(lidnama, listBodyFix, lf, false, data.Id, campaignResult.Id, campaignResult.ProcessBy);
                         // When Note is null the agent id is recorded as "0". dariCRM is always
                         // false in this branch, because Source is "Campaign" here.
                         this.ListPsnRbt.Add(new ListRabbit()
@@ -320,7 +319,7 @@ namespace ChatBlibliSellerCom
                         // For chatbot replies, Data.Body holds the webhook JSON, and type selects
                         // how the reply is rendered. Unknown types, or a missing payload, send
                         // nothing and record nothing for the broker.
-                        var botRes = Newtonsoft.Json.JsonConvert.DeserializeObject<BotCloudWebhook>(td.Data.Body);
+                        var botRes = JsonConvert.DeserializeObject<BotCloudWebhook>(td.Data.Body);
                         if (botRes != null && botRes.payload != null)
                         {
                             // The account is looked up to prefix each text with its BotName. If no
@@ -332,7 +331,7 @@ namespace ChatBlibliSellerCom
                                 case "text":
                                     if (botRes.payload.text != null)
                                     {
-                                        var backBot = await this.SendMessageText(acc.BotName + ": " + botRes.payload.text.ToString(), td.ToId, IdAlias: td.Data.Name);
+                                        await this.SendMessageText(acc.BotName + ": " + botRes.payload.text.ToString(), td.ToId, IdAlias: td.Data.Name);
                                     }
                                     break;
                                 case "image":
@@ -349,7 +348,7 @@ namespace ChatBlibliSellerCom
                                         }
                                         else
                                         {
-                                            var backBot = await this.SendMessageText(acc.BotName + ": Image \n" + botRes.payload.imageUrl.ToString(), td.ToId, IdAlias: td.Data.Name);
+                                            await this.SendMessageText(acc.BotName + ": Image \n" + botRes.payload.imageUrl.ToString(), td.ToId, IdAlias: td.Data.Name);
                                         }
                                     }
                                     break;
@@ -357,19 +356,19 @@ namespace ChatBlibliSellerCom
                                     if (botRes.payload.audioUrl != null)
                                     {
 
-                                        var backBot = await this.SendMessageText(acc.BotName + ": Audio \n" + botRes.payload.audioUrl.ToString(), td.ToId, IdAlias: td.Data.Name);
+                                        await this.SendMessageText(acc.BotName + ": Audio \n" + botRes.payload.audioUrl.ToString(), td.ToId, IdAlias: td.Data.Name);
                                     }
                                     break;
                                 case "video":
                                     if (botRes.payload.videoUrl != null)
                                     {
-                                        var backBot = await this.SendMessageText(acc.BotName + ": Video \n" + botRes.payload.videoUrl.ToString(), td.ToId, IdAlias: td.Data.Name);
+                                        await this.SendMessageText(acc.BotName + ": Video \n" + botRes.payload.videoUrl.ToString(), td.ToId, IdAlias: td.Data.Name);
                                     }
                                     break;
                                 case "file":
                                     if (botRes.payload.fileUrl != null && botRes.payload.title != null)
                                     {
-                                        var backBot = await this.SendMessageText(acc.BotName + ": File \n" + botRes.payload.fileUrl.ToString(), td.ToId, IdAlias: td.Data.Name);
+                                        await this.SendMessageText(acc.BotName + ": File \n" + botRes.payload.fileUrl.ToString(), td.ToId, IdAlias: td.Data.Name);
                                     }
                                     break;
                                 case "carousel":
@@ -387,7 +386,7 @@ namespace ChatBlibliSellerCom
                                         }
                                         if (resText != "")
                                         {
-                                            var backBot = await this.SendMessageText(acc.BotName + ": " + "\n" + resText, td.ToId, 0, 0, 0, td.Data.Name);
+                                            await this.SendMessageText(acc.BotName + ": " + "\n" + resText, td.ToId, 0, 0, 0, td.Data.Name);
                                         }
 
                                     }
@@ -398,11 +397,11 @@ namespace ChatBlibliSellerCom
                                         string file = botRes.payload.imageUrl.ToString();
                                         if (IsImage(Path.GetExtension(file)))
                                         {
-                                            var backBot = await this.SendMessageImage(file, td.ToId, td.ToName, data.Id, 0, 0, campaignResult.Note, td.Data.Name);
+                                            await this.SendMessageImage(file, td.ToId, td.ToName, data.Id, 0, 0, campaignResult.Note, td.Data.Name);
                                         }
                                         else
                                         {
-                                            var backBot = await this.SendMessageText(acc.BotName + ": Image \n" + botRes.payload.imageUrl.ToString(), td.ToId, IdAlias: td.Data.Name);
+                                            await this.SendMessageText(acc.BotName + ": Image \n" + botRes.payload.imageUrl.ToString(), td.ToId, IdAlias: td.Data.Name);
                                         }
                                     }
                                     break;
@@ -413,7 +412,7 @@ namespace ChatBlibliSellerCom
                                         // from latitude and longitude. The address must be
                                         // present, but it is not included in the message.
                                         string urlq = $"https://maps.google.com/maps?q={botRes.payload.latitude.ToString()},{botRes.payload.longitude.ToString()}&z=20";
-                                        var backBot = await this.SendMessageText(acc.BotName + ": " + urlq, td.ToId, 0, 0, 0, td.Data.Name);
+                                        await this.SendMessageText(acc.BotName + ": " + urlq, td.ToId, 0, 0, 0, td.Data.Name);
                                     }
                                     break;
                                 case "choice":
@@ -433,7 +432,7 @@ namespace ChatBlibliSellerCom
                                         }
                                         if (resText != "")
                                         {
-                                            var backBot = await this.SendMessageText(acc.BotName + ": " + botRes.payload.text?.ToString() + "\n" + resText, td.ToId, IdAlias: td.Data.Name);
+                                            await this.SendMessageText(acc.BotName + ": " + botRes.payload.text?.ToString() + "\n" + resText, td.ToId, IdAlias: td.Data.Name);
                                         }
                                     }
                                     break;
@@ -455,7 +454,7 @@ namespace ChatBlibliSellerCom
                         }
                         if (campaignResult.Body != "")
                         {
-                            var sendTxt = await this.SendMessageText(campaignResult.Body, td.ToId, 0, 0, 0, td.Data.Name);
+                            await this.SendMessageText(campaignResult.Body, td.ToId, 0, 0, 0, td.Data.Name);
                             // Clearing Body after the text send is what allows the attachment loop
                             // below to run. When Body was empty from the start, the attachments
                             // are sent with no text.

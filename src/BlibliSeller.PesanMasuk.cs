@@ -92,10 +92,10 @@ namespace ChatBlibliSellerCom
                             var splitURL = url.Split("/");
                             if (splitURL.Length == 5)
                             {
-                                var idringan = splitURL[4];
+                                var idruangan = splitURL[4];
                                 // Loads the room before the frame is treated as a message, so
                                 // later lookups for this room already have its data.
-                                await BlibliSellerChatRooms(idringan);
+                                await BlibliSellerChatRooms(idruangan);
 
                                 string isiSesi = JsonConvert.SerializeObject(objpesan.d.b);
                                 var objSesi = JsonConvert.DeserializeObject<object>(isiSesi);
@@ -108,7 +108,7 @@ namespace ChatBlibliSellerCom
                                 {
                                     KontakIdPesanPertama = "sudah ada";
                                     apakahbaru = true;
-                                    url = $"sellerChat/chatRooms/{idringan}_{id_store}/chats";
+                                    url = $"sellerChat/chatRooms/{idruangan}_{id_store}/chats";
                                 }
                             }
                         }
@@ -232,8 +232,8 @@ namespace ChatBlibliSellerCom
                                 var splitImagepath = imagepath.Split("/");
                                 if (splitImagepath.Length == 9)
                                 {
-                                    var storing = splitImagepath[8];
-                                    var sp = storing.Split("_");
+                                    var namaFile = splitImagepath[8];
+                                    var sp = namaFile.Split("_");
                                     if (sp.Length > 1)
                                     {
                                         var kode = sp[1];

@@ -375,14 +375,14 @@ namespace ChatBlibliSellerCom
                                     if (botRes.payload.items != null)
                                     {
                                         string resText = "";
-                                        string resImage = "";
+                                        string resItem = "";
                                         // Each item becomes "- title", subtitle and image URL on
                                         // separate lines, with items joined by one newline. A null
                                         // title, subtitle or imageUrl on any item throws.
                                         foreach (var item in botRes.payload.items)
                                         {
-                                            resImage = "- " + item.title.ToString() + "\n" + item.subtitle.ToString() + "\n" + item.imageUrl.ToString() + "\n" + "";
-                                            resText += (resText == "" ? resImage : "\n" + resImage);
+                                            resItem = "- " + item.title.ToString() + "\n" + item.subtitle.ToString() + "\n" + item.imageUrl.ToString() + "\n";
+                                            resText += (resText == "" ? resItem : "\n" + resItem);
                                         }
                                         if (resText != "")
                                         {

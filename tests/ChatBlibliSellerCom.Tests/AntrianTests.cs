@@ -5,7 +5,7 @@ using Xunit;
 namespace ChatBlibliSellerCom.Tests
 {
     /// <summary>
-    /// Jobs 5-7: what the chat manager queues reaches the customer's room on the marketplace.
+    /// What the chat manager queues reaches the customer's room on the marketplace.
     /// </summary>
     [Collection("Blibli")]
     public class AntrianTests

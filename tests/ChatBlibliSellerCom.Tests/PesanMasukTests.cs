@@ -8,7 +8,7 @@ using Xunit;
 namespace ChatBlibliSellerCom.Tests
 {
     /// <summary>
-    /// Jobs 1-4: what the marketplace's realtime frames bring to the chat manager.
+    /// What the marketplace's realtime frames bring to the chat manager.
     /// </summary>
     [Collection("Blibli")]
     public class PesanMasukTests
